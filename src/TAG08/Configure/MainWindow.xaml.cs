@@ -175,7 +175,7 @@ namespace TAG08.Configure
                 string portName = this.cbbCom.SelectedValue.ToString();
                 int baudRate = 9600;
                 // The UI switches to the connected state before the port is opened. If the open
-                // fails, the controls stay enabled even though IsRunning stays false.
+                // fails, the catch returns it to the disconnected state through Stop.
                 this.Dispatcher.Invoke(
                         (Action)(() =>
                             {
@@ -218,6 +218,7 @@ namespace TAG08.Configure
             {
                 LogHelper.WriteLog(LogFile.Error, MethodBase.GetCurrentMethod().DeclaringType, ex.Message.ToString());
                 MessageBox.Show("Connection device error!", "Message", MessageBoxButton.OK, MessageBoxImage.Hand, MessageBoxResult.No, MessageBoxOptions.DefaultDesktopOnly);
+                this.Stop();
             }
         }
 
