@@ -2257,10 +2257,10 @@ namespace TAG08.Configure
                 // Each line is prefixed with "ID:". Spaces and "_" become commas, and the unit
                 // marks "_C", "C", "%" and "V" are removed. For example, "12.5C 3.0V" becomes
                 // "12.5,3.0".
-                result += "ID:" + data.Trim().Replace(" ", ",").Replace("_C", "").Replace("C", "").Replace("%", "").Replace("V", "").Replace("_", ",")
+                result += "ID:" + data.TrimStart().Replace(" ", ",").Replace("_C", "").Replace("C", "").Replace("%", "").Replace("V", "").Replace("_", ",")
                   .Replace("\n", "\nID:");
-                // Drops the last three characters of the built text. Text shorter than three
-                // characters throws, and nothing is saved.
+                // Drops the "ID:" left after the line end of the last reading. Text shorter than
+                // three characters throws, and nothing is saved.
                 result = result.Substring(0, result.Length - 3);
 
                 SaveFileDialog saveFileDialog = new SaveFileDialog();
