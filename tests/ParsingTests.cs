@@ -132,6 +132,15 @@ namespace TAG08.Configure.Tests
 
             Assert.Equal(13, config.GetCommand("41").ID);
             Assert.Null(config.GetCommand("05"));
+
+            // Edits made through the properties (the grid's way) are kept.
+            Model.Command command = config.GetCommand("02");
+            command.CommandContent = "*02,60#";
+            command.Status = 2;
+            command.StatusImage = "Succeed.gif";
+            Assert.Equal("*02,60#", config.GetCommand("02").CommandContent);
+            Assert.Equal(2, command.Status);
+            Assert.Equal("Succeed.gif", command.StatusImage);
         }
 
         [Fact]

@@ -441,9 +441,9 @@ namespace TAG08.Configure
         }
 
         /// <summary>
-        /// Writes every CommandList entry from position 1 to count, one at a time. Each write must
-        /// be confirmed before the next starts, and the loop checks once per second. Position 0 is
-        /// never sent by this loop.
+        /// Writes every CommandList entry from position 1 to count - 1, one at a time. Each write
+        /// must be confirmed before the next starts, and the loop checks once per second. Position
+        /// 0 is never sent by this loop.
         /// </summary>
         public void MultipleWrite()
         {
@@ -475,8 +475,9 @@ namespace TAG08.Configure
                             break;
                         }
 
-                        // Reaching past count is the only way this loop reports success.
-                        if (MultipleWrite_Index > count)
+                        // Success is reported only once the last position has been sent and
+                        // confirmed.
+                        if (MultipleWrite_Index >= count && MultipleWrite_IsNext)
                         {
                             this.IsExecuteSucceed = true;
 
@@ -528,8 +529,8 @@ namespace TAG08.Configure
 
         /// <summary>
         /// Sends CommandList entry i on a worker task and waits up to 5 seconds for its status to
-        /// leave 1 (pending). If the status is still below 2 after that, the batch is aborted
-        /// through MultipleWrite_IsExit.
+        /// leave 1 (pending). If the status is not 2 (confirmed) after that, the batch is
+        /// aborted through MultipleWrite_IsExit.
         /// </summary>
         public void MultipleWrite_Command(int i)
         {
@@ -543,7 +544,7 @@ namespace TAG08.Configure
 
                         // An entry with no content is marked failed (3) but is still sent. Because
                         // its status is not 1, the wait below ends at once, and the status check
-                        // then counts it as written.
+                        // then aborts the batch.
                         if (string.IsNullOrEmpty(command.CommandContent))
                         {
                             command.ModifyStatus(3);
@@ -604,9 +605,9 @@ namespace TAG08.Configure
                             System.Threading.Thread.Sleep(1000);
                         }
 
-                        // Status 0 or 1 means no confirmation arrived in time. A reported failure
-                        // (3) passes this check, and the batch continues.
-                        if (command.Status < 2)
+                        // Status 0 or 1 means no confirmation arrived in time, and 3 a reported
+                        // failure. Either aborts the batch.
+                        if (command.Status != 2)
                         {
                             command.ModifyStatus(3);
                             this.MultipleWrite_IsExit = true;
@@ -939,7 +940,7 @@ namespace TAG08.Configure
                 }
 
                 // An empty RH box on TAG08B throws and is reported as a parameter error. For TAG08
-                // the RH value is not checked, and in a batch write it is dropped at position 12.
+                // the RH value is not checked, and it is dropped whenever 41 is written.
                 if (this.DeviceType == "TAG08B")
                 {
                     if (Convert.ToDouble(this.txt_41_RH.Text.ToString()) < 0 || Convert.ToDouble(this.txt_41_RH.Text.ToString()) > 100)
@@ -1387,11 +1388,21 @@ namespace TAG08.Configure
                     }
                 }
 
-                // For TAG08, 03 goes out without the humidity fields, matching the rule in
+                // For TAG08, 03 and 41 go out without the humidity fields, matching the rule in
                 // MultipleWrite_Command.
                 if (cmd == "03" && this.DeviceType == "TAG08")
                 {
                     string commandContext = $"*03,{this.GetCommandContent("03", 0)},{this.GetCommandContent("03", 1)},{this.GetCommandContent("03", 2)},{this.GetCommandContent("03", 5)}#";
+
+                    Command command2 = new Command();
+                    command2.CommandID = item.CommandID;
+                    command2.ModifyCommandContent(commandContext);
+
+                    this._Config.WriteConfig(command2);
+                }
+                else if (cmd == "41" && this.DeviceType == "TAG08")
+                {
+                    string commandContext = $"*41,{this.GetCommandContent("41", 0)}#";
 
                     Command command2 = new Command();
                     command2.CommandID = item.CommandID;

@@ -19,7 +19,10 @@ namespace TAG08.Configure.Model
             set
             {
                 if (value != _CommandContent)
+                {
+                    _CommandContent = value;
                     NotifyPropertyChanged("CommandContent");
+                }
             }
         }
         private string _CommandContent;
@@ -29,7 +32,10 @@ namespace TAG08.Configure.Model
             set
             {
                 if (value != _Status)
+                {
+                    _Status = value;
                     NotifyPropertyChanged("Status");
+                }
             }
         }
         private int _Status;
@@ -39,7 +45,10 @@ namespace TAG08.Configure.Model
             set
             {
                 if (value != _StatusImage)
+                {
+                    _StatusImage = value;
                     NotifyPropertyChanged("StatusImage");
+                }
             }
         }
         private string _StatusImage;
