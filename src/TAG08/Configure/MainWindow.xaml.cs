@@ -216,7 +216,7 @@ namespace TAG08.Configure
             }
             catch (Exception ex)
             {
-                LogHelper.WriteLog(LogFile.Error, MethodBase.GetCurrentMethod().DeclaringType, ex.Message.ToString());
+                LogHelper.WriteLog(LogFile.Error, MethodBase.GetCurrentMethod().DeclaringType, ex.Message);
                 MessageBox.Show("Connection device error!", "Message", MessageBoxButton.OK, MessageBoxImage.Hand, MessageBoxResult.No, MessageBoxOptions.DefaultDesktopOnly);
                 this.Stop();
             }
@@ -249,7 +249,7 @@ namespace TAG08.Configure
             }
             catch (Exception ex)
             {
-                LogHelper.WriteLog(LogFile.Error, MethodBase.GetCurrentMethod().DeclaringType, ex.Message.ToString());
+                LogHelper.WriteLog(LogFile.Error, MethodBase.GetCurrentMethod().DeclaringType, ex.Message);
             }
         }
 
@@ -340,7 +340,7 @@ namespace TAG08.Configure
                     }
                     catch (Exception ex)
                     {
-                        LogHelper.WriteLog(LogFile.Error, MethodBase.GetCurrentMethod().DeclaringType, ex.Message.ToString());
+                        LogHelper.WriteLog(LogFile.Error, MethodBase.GetCurrentMethod().DeclaringType, ex.Message);
                     }
                 }));
 
@@ -400,7 +400,7 @@ namespace TAG08.Configure
             }
             catch (Exception ex)
             {
-                LogHelper.WriteLog(LogFile.Error, MethodBase.GetCurrentMethod().DeclaringType, ex.Message.ToString());
+                LogHelper.WriteLog(LogFile.Error, MethodBase.GetCurrentMethod().DeclaringType, ex.Message);
             }
 
             //// 单个下载
@@ -780,7 +780,7 @@ namespace TAG08.Configure
             }
             catch (Exception ex)
             {
-                LogHelper.WriteLog(LogFile.Error, MethodBase.GetCurrentMethod().DeclaringType, ex.Message.ToString());
+                LogHelper.WriteLog(LogFile.Error, MethodBase.GetCurrentMethod().DeclaringType, ex.Message);
             }
         }
 
@@ -799,12 +799,12 @@ namespace TAG08.Configure
 
                 if (commandID == "09")
                 {
-                    return content.Split(',')[1].ToString().TrimEnd('#').Substring(index, 1);
+                    return content.Split(',')[1].TrimEnd('#').Substring(index, 1);
                 }
 
                 // Index + 1 skips the "*NN" token. TrimEnd removes the "#" that ends the last
                 // field.
-                return content.Split(',')[index + 1].ToString().TrimEnd('#');
+                return content.Split(',')[index + 1].TrimEnd('#');
             }
             catch (Exception)
             {
@@ -830,35 +830,35 @@ namespace TAG08.Configure
                     return false;
                 }
 
-                if (Convert.ToInt32(this.txt_01_LowVoltage.Text.ToString()) < 2000 || Convert.ToInt32(this.txt_01_LowVoltage.Text.ToString()) > 3600)
+                if (Convert.ToInt32(this.txt_01_LowVoltage.Text) < 2000 || Convert.ToInt32(this.txt_01_LowVoltage.Text) > 3600)
                 {
                     MessageBox.Show("01 : Low voltage is error! [2000-3600]", "", MessageBoxButton.OK, MessageBoxImage.Hand, MessageBoxResult.No, MessageBoxOptions.DefaultDesktopOnly);
 
                     return false;
                 }
 
-                if (Convert.ToInt32(this.txt_01_Interval.Text.ToString()) < 1 || Convert.ToInt32(this.txt_01_Interval.Text.ToString()) > 1440)
+                if (Convert.ToInt32(this.txt_01_Interval.Text) < 1 || Convert.ToInt32(this.txt_01_Interval.Text) > 1440)
                 {
                     MessageBox.Show("01 : Low voltage interval is error! [1-1440]", "", MessageBoxButton.OK, MessageBoxImage.Hand, MessageBoxResult.No, MessageBoxOptions.DefaultDesktopOnly);
 
                     return false;
                 }
 
-                if (Convert.ToInt32(this.txt_02_Interval.Text.ToString()) < 1 || Convert.ToInt32(this.txt_02_Interval.Text.ToString()) > 1440)
+                if (Convert.ToInt32(this.txt_02_Interval.Text) < 1 || Convert.ToInt32(this.txt_02_Interval.Text) > 1440)
                 {
                     MessageBox.Show("02 : Heartbeat is error! [1-1440]", "", MessageBoxButton.OK, MessageBoxImage.Hand, MessageBoxResult.No, MessageBoxOptions.DefaultDesktopOnly);
 
                     return false;
                 }
 
-                if (Convert.ToInt32(this.txt_03_HT.Text.ToString()) < -55 || Convert.ToInt32(this.txt_03_HT.Text.ToString()) > 125)
+                if (Convert.ToInt32(this.txt_03_HT.Text) < -55 || Convert.ToInt32(this.txt_03_HT.Text) > 125)
                 {
                     MessageBox.Show("03 : High temperature is error! [-55-125]", "", MessageBoxButton.OK, MessageBoxImage.Hand, MessageBoxResult.No, MessageBoxOptions.DefaultDesktopOnly);
 
                     return false;
                 }
 
-                if (Convert.ToInt32(this.txt_03_LT.Text.ToString()) < -55 || Convert.ToInt32(this.txt_03_LT.Text.ToString()) > 125)
+                if (Convert.ToInt32(this.txt_03_LT.Text) < -55 || Convert.ToInt32(this.txt_03_LT.Text) > 125)
                 {
                     MessageBox.Show("03 : Low temperature is error! [-55-125]", "", MessageBoxButton.OK, MessageBoxImage.Hand, MessageBoxResult.No, MessageBoxOptions.DefaultDesktopOnly);
 
@@ -867,7 +867,7 @@ namespace TAG08.Configure
 
                 // The high limit must be strictly greater than the low limit. Equal values are
                 // rejected too.
-                if (Convert.ToInt32(this.txt_03_HT.Text.ToString()) <= Convert.ToInt32(this.txt_03_LT.Text.ToString()))
+                if (Convert.ToInt32(this.txt_03_HT.Text) <= Convert.ToInt32(this.txt_03_LT.Text))
                 {
                     MessageBox.Show("03 : High temperature alarm can not be less than low temperature alarm", "", MessageBoxButton.OK, MessageBoxImage.Hand, MessageBoxResult.No, MessageBoxOptions.DefaultDesktopOnly);
 
@@ -876,21 +876,21 @@ namespace TAG08.Configure
 
                 if (this.DeviceType == "TAG08B")
                 {
-                    if (Convert.ToInt32(this.txt_03_HH.Text.ToString()) < 0 || Convert.ToInt32(this.txt_03_HH.Text.ToString()) > 100)
+                    if (Convert.ToInt32(this.txt_03_HH.Text) < 0 || Convert.ToInt32(this.txt_03_HH.Text) > 100)
                     {
                         MessageBox.Show("03 : High humidity is error! [0-100]", "", MessageBoxButton.OK, MessageBoxImage.Hand, MessageBoxResult.No, MessageBoxOptions.DefaultDesktopOnly);
 
                         return false;
                     }
 
-                    if (Convert.ToInt32(this.txt_03_LH.Text.ToString()) < 0 || Convert.ToInt32(this.txt_03_LH.Text.ToString()) > 100)
+                    if (Convert.ToInt32(this.txt_03_LH.Text) < 0 || Convert.ToInt32(this.txt_03_LH.Text) > 100)
                     {
                         MessageBox.Show("03 : Low humidity is error! [0-100]", "", MessageBoxButton.OK, MessageBoxImage.Hand, MessageBoxResult.No, MessageBoxOptions.DefaultDesktopOnly);
 
                         return false;
                     }
 
-                    if (Convert.ToInt32(this.txt_03_HH.Text.ToString()) <= Convert.ToInt32(this.txt_03_LH.Text.ToString()))
+                    if (Convert.ToInt32(this.txt_03_HH.Text) <= Convert.ToInt32(this.txt_03_LH.Text))
                     {
                         MessageBox.Show("03 : High humidity alarm can not be less than low humidity alarm", "", MessageBoxButton.OK, MessageBoxImage.Hand, MessageBoxResult.No, MessageBoxOptions.DefaultDesktopOnly);
 
@@ -898,7 +898,7 @@ namespace TAG08.Configure
                     }
                 }
 
-                if (Convert.ToInt32(this.txt_03_Interval.Text.ToString()) < 1 || Convert.ToInt32(this.txt_03_Interval.Text.ToString()) > 1440)
+                if (Convert.ToInt32(this.txt_03_Interval.Text) < 1 || Convert.ToInt32(this.txt_03_Interval.Text) > 1440)
                 {
                     MessageBox.Show("03 : Temperature alarm interval is error! [1-1440]", "", MessageBoxButton.OK, MessageBoxImage.Hand, MessageBoxResult.No, MessageBoxOptions.DefaultDesktopOnly);
 
@@ -918,21 +918,21 @@ namespace TAG08.Configure
                     return false;
                 }
 
-                if (Convert.ToInt32(this.txt_07_Time.Text.ToString()) < 0 || Convert.ToInt32(this.txt_07_Time.Text.ToString()) > 300)
+                if (Convert.ToInt32(this.txt_07_Time.Text) < 0 || Convert.ToInt32(this.txt_07_Time.Text) > 300)
                 {
                     MessageBox.Show("07 : Delay time is error! [0-300]", "", MessageBoxButton.OK, MessageBoxImage.Hand, MessageBoxResult.No, MessageBoxOptions.DefaultDesktopOnly);
 
                     return false;
                 }
 
-                if (Convert.ToInt32(this.txt_08_Interval.Text.ToString()) < 0 || Convert.ToInt32(this.txt_08_Interval.Text.ToString()) > 65535)
+                if (Convert.ToInt32(this.txt_08_Interval.Text) < 0 || Convert.ToInt32(this.txt_08_Interval.Text) > 65535)
                 {
                     MessageBox.Show("08 : Time interval is error! [0-65535]", "", MessageBoxButton.OK, MessageBoxImage.Hand, MessageBoxResult.No, MessageBoxOptions.DefaultDesktopOnly);
 
                     return false;
                 }
 
-                if (Convert.ToDouble(this.txt_41_Temp.Text.ToString()) < 0 || Convert.ToDouble(this.txt_41_Temp.Text.ToString()) > 120)
+                if (Convert.ToDouble(this.txt_41_Temp.Text) < 0 || Convert.ToDouble(this.txt_41_Temp.Text) > 120)
                 {
                     MessageBox.Show(@"41 :Temperature range is [0-120] ", "", MessageBoxButton.OK, MessageBoxImage.Hand, MessageBoxResult.No, MessageBoxOptions.DefaultDesktopOnly);
 
@@ -943,7 +943,7 @@ namespace TAG08.Configure
                 // the RH value is not checked, and it is dropped whenever 41 is written.
                 if (this.DeviceType == "TAG08B")
                 {
-                    if (Convert.ToDouble(this.txt_41_RH.Text.ToString()) < 0 || Convert.ToDouble(this.txt_41_RH.Text.ToString()) > 100)
+                    if (Convert.ToDouble(this.txt_41_RH.Text) < 0 || Convert.ToDouble(this.txt_41_RH.Text) > 100)
                     {
                         MessageBox.Show(@"41 :Temperature range is [0-100] ", "", MessageBoxButton.OK, MessageBoxImage.Hand, MessageBoxResult.No, MessageBoxOptions.DefaultDesktopOnly);
 
@@ -955,7 +955,7 @@ namespace TAG08.Configure
             }
             catch (Exception ex)
             {
-                LogHelper.WriteLog(LogFile.Error, MethodBase.GetCurrentMethod().DeclaringType, ex.Message.ToString());
+                LogHelper.WriteLog(LogFile.Error, MethodBase.GetCurrentMethod().DeclaringType, ex.Message);
             }
             MessageBox.Show("Please check the parameters are wrong!", "", MessageBoxButton.OK, MessageBoxImage.Hand, MessageBoxResult.No, MessageBoxOptions.DefaultDesktopOnly);
 
@@ -982,25 +982,25 @@ namespace TAG08.Configure
                         item.ModifyCommandContent(string.Format(
                             "*01,{0},{1},{2}#",
                             this.ccbEnable_01.IsChecked == true ? "1" : "0",
-                            this.txt_01_LowVoltage.Text.ToString(),
-                            this.txt_01_Interval.Text.ToString()));
+                            this.txt_01_LowVoltage.Text,
+                            this.txt_01_Interval.Text));
                     }
                     else if (item.CommandID == "02")
                     {
                         item.ModifyCommandContent(string.Format(
                            "*02,{0}#",
-                           this.txt_02_Interval.Text.ToString()));
+                           this.txt_02_Interval.Text));
                     }
                     else if (item.CommandID == "03")
                     {
                         item.ModifyCommandContent(string.Format(
                             "*03,{0},{1},{2},{3},{4},{5}#",
                             this.ccbEnable_03.IsChecked == true ? "1" : "0",
-                            this.txt_03_HT.Text.ToString(),
-                            this.txt_03_LT.Text.ToString(),
-                            this.txt_03_HH.Text.ToString(),
-                            this.txt_03_LH.Text.ToString(),
-                            this.txt_03_Interval.Text.ToString()));
+                            this.txt_03_HT.Text,
+                            this.txt_03_LT.Text,
+                            this.txt_03_HH.Text,
+                            this.txt_03_LH.Text,
+                            this.txt_03_Interval.Text));
                     }
                     else if (item.CommandID == "04")
                     {
@@ -1039,13 +1039,13 @@ namespace TAG08.Configure
                     {
                         item.ModifyCommandContent(string.Format(
                           "*07,{0}#",
-                          this.txt_07_Time.Text.ToString()));
+                          this.txt_07_Time.Text));
                     }
                     else if (item.CommandID == "08")
                     {
                         item.ModifyCommandContent(string.Format(
                           "*08,{0}#",
-                          this.txt_08_Interval.Text.ToString()));
+                          this.txt_08_Interval.Text));
                     }
                     else if (item.CommandID == "09")
                     {
@@ -1067,7 +1067,7 @@ namespace TAG08.Configure
                     {
                         item.ModifyCommandContent(string.Format(
                           "*36,{0}#",
-                          this.txt_36_Interval.Text.ToString()));
+                          this.txt_36_Interval.Text));
                     }
                     else if (item.CommandID == "40")
                     {
@@ -1097,14 +1097,14 @@ namespace TAG08.Configure
                     {
                         item.ModifyCommandContent(string.Format(
                             "*41,{0},{1}#",
-                            this.txt_41_Temp.Text.ToString(),
-                            this.txt_41_RH.Text.ToString()));
+                            this.txt_41_Temp.Text,
+                            this.txt_41_RH.Text));
                     }
                 }
             }
             catch (Exception ex)
             {
-                LogHelper.WriteLog(LogFile.Error, MethodBase.GetCurrentMethod().DeclaringType, ex.Message.ToString());
+                LogHelper.WriteLog(LogFile.Error, MethodBase.GetCurrentMethod().DeclaringType, ex.Message);
             }
         }
         #endregion
@@ -1474,7 +1474,7 @@ namespace TAG08.Configure
 
                 Command command = new Command();
                 command.CommandID = "";
-                command.ModifyCommandContent(this.txtCommand.Text.ToString());
+                command.ModifyCommandContent(this.txtCommand.Text);
                 command.IsResponse = false;
 
                 this._Config.WriteConfig(command);
@@ -2043,7 +2043,7 @@ namespace TAG08.Configure
                                 this.Dispatcher.Invoke(
                                             (Action)(() =>
                                             {
-                                                this.btnDB.Content = dt.ToString("yyyy/MM/dd HH:mm:ss") ?? "";
+                                                this.btnDB.Content = dt.ToString("yyyy/MM/dd HH:mm:ss");
                                             }));
                             }
                         }

@@ -39,7 +39,7 @@ namespace TAG08.Configure
                 lock (this)
                 {
                     TextRange tr = new TextRange(rtxtCOM.Document.ContentStart, rtxtCOM.Document.ContentEnd);
-                    sw.Write(tr.Text.ToString().Replace("\n", Environment.NewLine));
+                    sw.Write(tr.Text.Replace("\n", Environment.NewLine));
                 }
                 sw.Close();
                 fs.Close();

@@ -595,7 +595,7 @@ namespace TAG08.Configure.Config.Protocol
                     {
                         // The ID is converted to a number so that a leading zero is dropped. For
                         // example, "02" is matched against "CMD:2".
-                        if (_Buffer.ToString().Contains("CMD:" + Convert.ToInt32(CommandID) ?? ""))
+                        if (_Buffer.ToString().Contains("CMD:" + Convert.ToInt32(CommandID)))
                         {
                             if (_Listener != null)
                                 _Listener.OnWriteConfig(CommandID, true, null);
