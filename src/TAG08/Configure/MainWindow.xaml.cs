@@ -126,10 +126,10 @@ namespace TAG08.Configure
                 // Elapsed fires on a thread-pool thread, so the text box must be set through the
                 // Dispatcher.
                 this.Dispatcher.Invoke(
-                        (Action)(() =>
+                        () =>
                         {
                             this.txt_06_rtc.Text = DateTime.UtcNow.ToString(@"yyyy/MM/dd HH:mm:ss");
-                        }));
+                        });
             };
             this._timer.Start();
 
@@ -177,7 +177,7 @@ namespace TAG08.Configure
                 // The UI switches to the connected state before the port is opened. If the open
                 // fails, the catch returns it to the disconnected state through Stop.
                 this.Dispatcher.Invoke(
-                        (Action)(() =>
+                        () =>
                             {
                                 this.cbbType.IsEnabled = false;
                                 this.cbbCom.IsEnabled = false;
@@ -187,7 +187,7 @@ namespace TAG08.Configure
                                 this.btnRead.IsEnabled = true;
                                 this.btnMulWrite.IsEnabled = true;
                                 this.CanvasCommands.IsEnabled = true;
-                            }));
+                            });
                  
                 this._SerialPort = new SerialPortServer(portName, baudRate);
                 this._SerialPort.OnRunning += this._SerialPort_OnRunning;
@@ -289,7 +289,7 @@ namespace TAG08.Configure
             this.IsWritingCommand = false;
 
             this.Dispatcher.Invoke(
-                       (Action)(() =>
+                       () =>
                        {
                            this.cbbType.IsEnabled = true;
                            this.cbbCom.IsEnabled = true;
@@ -299,7 +299,7 @@ namespace TAG08.Configure
                            this.btnRead.IsEnabled = false;
                            this.btnMulWrite.IsEnabled = false;
                            this.CanvasCommands.IsEnabled = false;
-                       }));
+                       });
         }
 
         /// <summary>
@@ -325,7 +325,7 @@ namespace TAG08.Configure
             // The matching entry in CommandList is replaced with the reply content on the UI
             // thread, so ShowAllConfig reads consistent data.
             this.Dispatcher.Invoke(
-                (Action)(() =>
+                () =>
                 {
                     try
                     {
@@ -342,7 +342,7 @@ namespace TAG08.Configure
                     {
                         LogHelper.WriteLog(LogFile.Error, MethodBase.GetCurrentMethod().DeclaringType, ex.Message);
                     }
-                }));
+                });
 
             // Single-command reads end on the first reply, whatever its ID.
             if (this.IsReadingCommand)
@@ -351,18 +351,18 @@ namespace TAG08.Configure
                 this.IsReadingCommand = false;
 
                 this.Dispatcher.Invoke(
-                        (Action)(() =>
+                        () =>
                         {
                             this.CanvasCommands.IsEnabled = true;
-                        }));
+                        });
 
                 this.ShowAllConfig();
 
                 this.labState.Dispatcher.Invoke(
-                   (Action)(() =>
+                   () =>
                    {
                        this.labState.Content = "Ready";
-                   }));
+                   });
 
                 MessageBox.Show("Read Successful", "Message", MessageBoxButton.OK, MessageBoxImage.Asterisk, MessageBoxResult.No, MessageBoxOptions.DefaultDesktopOnly);
             }
@@ -410,16 +410,16 @@ namespace TAG08.Configure
                 this.IsWritingCommand = false;
 
                 this.Dispatcher.Invoke(
-                        (Action)(() =>
+                        () =>
                         {
                             this.CanvasCommands.IsEnabled = true;
-                        }));
+                        });
 
                 this.labState.Dispatcher.Invoke(
-                    (Action)(() =>
+                    () =>
                     {
                         this.labState.Content = "Ready";
-                    }));
+                    });
 
                 if (status)
                 {
@@ -461,10 +461,10 @@ namespace TAG08.Configure
                 () =>
                 {
                     this.labState.Dispatcher.Invoke(
-                        (Action)(() =>
+                        () =>
                         {
                             this.labState.Content = "Write the configuration, please wait!";
-                        }));
+                        });
 
                     // IsAllWriting is cleared by Stop, which ends the loop early and leaves
                     // IsExecuteSucceed false.
@@ -502,7 +502,7 @@ namespace TAG08.Configure
                     this.IsExecute = false;
 
                     this.btnMulWrite.Dispatcher.Invoke(
-                        (Action)(() =>
+                        () =>
                         {
                             this.btnMulWrite.IsEnabled = true;
 
@@ -515,13 +515,13 @@ namespace TAG08.Configure
                             {
                                 MessageBox.Show("Write Failed！Please re-plug the USB cable, wait for the green light to be on, and then configure it!", "Message", MessageBoxButton.OK, MessageBoxImage.Exclamation, MessageBoxResult.No, MessageBoxOptions.DefaultDesktopOnly);
                             }
-                        }));
+                        });
 
                     this.labState.Dispatcher.Invoke(
-                        (Action)(() =>
+                        () =>
                         {
                             this.labState.Content = "Ready";
-                        }));
+                        });
                 }
             );
             task.Start();
@@ -555,9 +555,9 @@ namespace TAG08.Configure
                         }
 
                         this.Dispatcher.Invoke(
-                        (Action)(() =>
+                        () =>
                         {
-                        }));
+                        });
 
                         // Positions are used here, not IDs. Entry 3 is expected to be "03" and
                         // entry 12 to be "41". For TAG08, 03 is sent with enable, high temp, low
@@ -613,9 +613,9 @@ namespace TAG08.Configure
                             this.MultipleWrite_IsExit = true;
 
                             this.Dispatcher.Invoke(
-                                (Action)(() =>
+                                () =>
                                 {
-                                }));
+                                });
 
                             return;
                         }
@@ -660,7 +660,7 @@ namespace TAG08.Configure
             try
             {
                 this.Dispatcher.Invoke(
-                   (Action)(() =>
+                   () =>
                    {
                        this.txt_00_ID.Content = this.GetCommandContent("00", 0);
 
@@ -776,7 +776,7 @@ namespace TAG08.Configure
                        this.txt_41_Temp.Text = this.GetCommandContent("41", 0) != "-1000" ? this.GetCommandContent("41", 0) : "";
                        this.txt_41_RH.Text = this.GetCommandContent("41", 1) != "-1000" ? this.GetCommandContent("41", 1) : "";
 
-                   }));
+                   });
             }
             catch (Exception ex)
             {
@@ -1140,10 +1140,10 @@ namespace TAG08.Configure
                 {
                     this.IsAllReading = true;
                     this.Dispatcher.Invoke(
-                        (Action)(() =>
+                        () =>
                             {
                                 this.btnRead.IsEnabled = false;
-                            }));
+                            });
 
                     this.IsExecute = true;
                     this.IsExecuteSucceed = false;
@@ -1155,10 +1155,10 @@ namespace TAG08.Configure
                             try
                             {
                                 this.labState.Dispatcher.Invoke(
-                                             (Action)(() =>
+                                             () =>
                                              {
                                                  this.labState.Content = "Reading the configuration, please wait!";
-                                             }));
+                                             });
                                 this._Config.ReadConfig();
 
                                 int waitingTime = 10;
@@ -1181,17 +1181,17 @@ namespace TAG08.Configure
                                 }
 
                                 this.btnRead.Dispatcher.Invoke(
-                                         (Action)(() =>
+                                         () =>
                                          {
                                              this.IsAllReading = false;
                                              this.btnRead.IsEnabled = true;
-                                         }));
+                                         });
 
                                 this.labState.Dispatcher.Invoke(
-                                         (Action)(() =>
+                                         () =>
                                          {
                                              this.labState.Content = "Ready";
-                                         }));
+                                         });
                             }
                             catch (Exception)
                             {
@@ -1295,10 +1295,10 @@ namespace TAG08.Configure
                 this.IsExecuteSucceed = false;
 
                 this.labState.Dispatcher.Invoke(
-                         (Action)(() =>
+                         () =>
                          {
                              this.labState.Content = "Reading the configuration, please wait!";
-                         }));
+                         });
 
                 this._Config.ReadConfig(cmd);
 
@@ -1320,16 +1320,16 @@ namespace TAG08.Configure
                             MessageBox.Show("Read Failed", "Message", MessageBoxButton.OK, MessageBoxImage.Exclamation, MessageBoxResult.No, MessageBoxOptions.DefaultDesktopOnly);
 
                             this.Dispatcher.Invoke(
-                                        (Action)(() =>
+                                        () =>
                                         {
                                             this.CanvasCommands.IsEnabled = true;
-                                        }));
+                                        });
 
                             this.labState.Dispatcher.Invoke(
-                                     (Action)(() =>
+                                     () =>
                                      {
                                          this.labState.Content = "Ready";
-                                     }));
+                                     });
                         }
 
                         this.IsReadingCommand = false;
@@ -1373,10 +1373,10 @@ namespace TAG08.Configure
                 this.IsExecuteSucceed = false;
 
                 this.labState.Dispatcher.Invoke(
-                         (Action)(() =>
+                         () =>
                          {
                              this.labState.Content = "Write the configuration, please wait!";
-                         }));
+                         });
 
                 Command item = null;
                 foreach (Command command in this.CommandList)
@@ -1435,16 +1435,16 @@ namespace TAG08.Configure
                             MessageBox.Show("Write Failed! Please re-plug the USB cable, wait for the green light to be on, and then configure it!", "Message", MessageBoxButton.OK, MessageBoxImage.Exclamation, MessageBoxResult.No, MessageBoxOptions.DefaultDesktopOnly);
 
                             this.Dispatcher.Invoke(
-                                        (Action)(() =>
+                                        () =>
                                         {
                                             this.CanvasCommands.IsEnabled = true;
-                                        }));
+                                        });
 
                             this.labState.Dispatcher.Invoke(
-                                     (Action)(() =>
+                                     () =>
                                      {
                                          this.labState.Content = "Ready";
-                                     }));
+                                     });
                         }
 
                         this.IsWritingCommand = false;
@@ -1504,10 +1504,10 @@ namespace TAG08.Configure
                 this.IsExecuteSucceed = false;
 
                 this.labState.Dispatcher.Invoke(
-                         (Action)(() =>
+                         () =>
                          {
                              this.labState.Content = "Write the command, please wait!";
-                         }));
+                         });
 
 
                 Command command = new Command();
@@ -1535,10 +1535,10 @@ namespace TAG08.Configure
                             MessageBox.Show("Write Failed! Please re-plug the USB cable, wait for the green light to be on, and then configure it!", "Message", MessageBoxButton.OK, MessageBoxImage.Exclamation, MessageBoxResult.No, MessageBoxOptions.DefaultDesktopOnly);
 
                             this.labState.Dispatcher.Invoke(
-                                     (Action)(() =>
+                                     () =>
                                      {
                                          this.labState.Content = "Ready";
-                                     }));
+                                     });
                         }
 
                         this.IsWritingCommand = false;
@@ -1573,10 +1573,10 @@ namespace TAG08.Configure
                 this.IsExecuteSucceed = false;
 
                 this.labState.Dispatcher.Invoke(
-                         (Action)(() =>
+                         () =>
                          {
                              this.labState.Content = "Write the command, please wait!";
-                         }));
+                         });
 
 
                 Command command = new Command();
@@ -1604,10 +1604,10 @@ namespace TAG08.Configure
                             MessageBox.Show("Write Failed! Please re-plug the USB cable, wait for the green light to be on, and then configure it!", "Message", MessageBoxButton.OK, MessageBoxImage.Exclamation, MessageBoxResult.No, MessageBoxOptions.DefaultDesktopOnly);
 
                             this.labState.Dispatcher.Invoke(
-                                     (Action)(() =>
+                                     () =>
                                      {
                                          this.labState.Content = "Ready";
-                                     }));
+                                     });
                         }
 
                         this.IsWritingCommand = false;
@@ -1637,10 +1637,10 @@ namespace TAG08.Configure
                 this.IsExecuteSucceed = false;
 
                 this.labState.Dispatcher.Invoke(
-                         (Action)(() =>
+                         () =>
                          {
                              this.labState.Content = "Write the command, please wait!";
-                         }));
+                         });
 
                 // Buffer is cleared right before sending, so the marker search below only sees
                 // output that follows this command.
@@ -1671,10 +1671,10 @@ namespace TAG08.Configure
                             if (this.Buffer.ToString().Contains("goto updata fw mode!!"))
                             {
                                 this.Dispatcher.Invoke(
-                                         (Action)(() =>
+                                         () =>
                                          {
                                              this.labState.Content = "goto updata fw mode!!";
-                                         }));
+                                         });
                             }
                         }
                         catch (Exception)
@@ -1688,10 +1688,10 @@ namespace TAG08.Configure
                             MessageBox.Show("Write Failed! Please re-plug the USB cable, wait for the green light to be on, and then configure it!", "Message", MessageBoxButton.OK, MessageBoxImage.Exclamation, MessageBoxResult.No, MessageBoxOptions.DefaultDesktopOnly);
 
                             this.labState.Dispatcher.Invoke(
-                                     (Action)(() =>
+                                     () =>
                                      {
                                          this.labState.Content = "Ready";
-                                     }));
+                                     });
                         }
 
                         this.IsWritingCommand = false;
@@ -1721,10 +1721,10 @@ namespace TAG08.Configure
                 this.IsExecuteSucceed = false;
 
                 this.labState.Dispatcher.Invoke(
-                         (Action)(() =>
+                         () =>
                          {
                              this.labState.Content = "Write the command, please wait!";
-                         }));
+                         });
 
                 this.Buffer.Clear();
 
@@ -1761,10 +1761,10 @@ namespace TAG08.Configure
                                 double temp = Convert.ToDouble(td);
 
                                 this.Dispatcher.Invoke(
-                                            (Action)(() =>
+                                            () =>
                                             {
                                                 this.btnDT.Content = temp + "℃";
-                                            }));
+                                            });
                             }
                         }
                         catch (Exception)
@@ -1778,10 +1778,10 @@ namespace TAG08.Configure
                             MessageBox.Show("Write Failed! Please re-plug the USB cable, wait for the green light to be on, and then configure it!", "Message", MessageBoxButton.OK, MessageBoxImage.Exclamation, MessageBoxResult.No, MessageBoxOptions.DefaultDesktopOnly);
 
                             this.labState.Dispatcher.Invoke(
-                                     (Action)(() =>
+                                     () =>
                                      {
                                          this.labState.Content = "Ready";
-                                     }));
+                                     });
                         }
 
                         this.IsWritingCommand = false;
@@ -1811,10 +1811,10 @@ namespace TAG08.Configure
                 this.IsExecuteSucceed = false;
 
                 this.labState.Dispatcher.Invoke(
-                         (Action)(() =>
+                         () =>
                          {
                              this.labState.Content = "Write the command, please wait!";
-                         }));
+                         });
 
                 this.Buffer.Clear();
 
@@ -1865,10 +1865,10 @@ namespace TAG08.Configure
                                 string data = StringUtil.FindLog(tt, "Com Start Send Queue Data!!", "Send Queue Over!!");
 
                                 this.Dispatcher.Invoke(
-                                            (Action)(() =>
+                                            () =>
                                             {
                                                 this.SaveData(data);
-                                            }));
+                                            });
                             }
                             catch (Exception)
                             {
@@ -1882,10 +1882,10 @@ namespace TAG08.Configure
                             MessageBox.Show("Write Failed! Please re-plug the USB cable, wait for the green light to be on, and then configure it!", "Message", MessageBoxButton.OK, MessageBoxImage.Exclamation, MessageBoxResult.No, MessageBoxOptions.DefaultDesktopOnly);
 
                             this.labState.Dispatcher.Invoke(
-                                     (Action)(() =>
+                                     () =>
                                      {
                                          this.labState.Content = "Ready";
-                                     }));
+                                     });
                         }
 
                         this.IsWritingCommand = false;
@@ -1915,10 +1915,10 @@ namespace TAG08.Configure
                 this.IsExecuteSucceed = false;
 
                 this.labState.Dispatcher.Invoke(
-                         (Action)(() =>
+                         () =>
                          {
                              this.labState.Content = "Write the command, please wait!";
-                         }));
+                         });
 
                 Command command = new Command();
                 command.CommandID = "DA";
@@ -1965,10 +1965,10 @@ namespace TAG08.Configure
                             MessageBox.Show("Write Failed! Please re-plug the USB cable, wait for the green light to be on, and then configure it!", "Message", MessageBoxButton.OK, MessageBoxImage.Exclamation, MessageBoxResult.No, MessageBoxOptions.DefaultDesktopOnly);
 
                             this.labState.Dispatcher.Invoke(
-                                     (Action)(() =>
+                                     () =>
                                      {
                                          this.labState.Content = "Ready";
-                                     }));
+                                     });
                         }
 
                         this.IsWritingCommand = false;
@@ -1998,10 +1998,10 @@ namespace TAG08.Configure
                 this.IsExecuteSucceed = false;
 
                 this.labState.Dispatcher.Invoke(
-                         (Action)(() =>
+                         () =>
                          {
                              this.labState.Content = "Write the command, please wait!";
-                         }));
+                         });
 
                 this.Buffer.Clear();
 
@@ -2041,10 +2041,10 @@ namespace TAG08.Configure
 
                                 DateTime dt = Convert.ToDateTime(td);
                                 this.Dispatcher.Invoke(
-                                            (Action)(() =>
+                                            () =>
                                             {
                                                 this.btnDB.Content = dt.ToString("yyyy/MM/dd HH:mm:ss");
-                                            }));
+                                            });
                             }
                         }
                         catch (Exception)
@@ -2058,10 +2058,10 @@ namespace TAG08.Configure
                             MessageBox.Show("Write Failed! Please re-plug the USB cable, wait for the green light to be on, and then configure it!", "Message", MessageBoxButton.OK, MessageBoxImage.Exclamation, MessageBoxResult.No, MessageBoxOptions.DefaultDesktopOnly);
 
                             this.labState.Dispatcher.Invoke(
-                                     (Action)(() =>
+                                     () =>
                                      {
                                          this.labState.Content = "Ready";
-                                     }));
+                                     });
                         }
 
                         this.IsWritingCommand = false;
@@ -2091,10 +2091,10 @@ namespace TAG08.Configure
                 this.IsExecuteSucceed = false;
 
                 this.labState.Dispatcher.Invoke(
-                         (Action)(() =>
+                         () =>
                          {
                              this.labState.Content = "Write the command, please wait!";
-                         }));
+                         });
                 Command command = new Command();
                 command.CommandID = "DO";
                 command.ModifyCommandContent("#DO");
@@ -2120,10 +2120,10 @@ namespace TAG08.Configure
                             MessageBox.Show("Write Failed! Please re-plug the USB cable, wait for the green light to be on, and then configure it!", "Message", MessageBoxButton.OK, MessageBoxImage.Exclamation, MessageBoxResult.No, MessageBoxOptions.DefaultDesktopOnly);
 
                             this.labState.Dispatcher.Invoke(
-                                     (Action)(() =>
+                                     () =>
                                      {
                                          this.labState.Content = "Ready";
-                                     }));
+                                     });
                         }
 
                         this.IsWritingCommand = false;
@@ -2153,10 +2153,10 @@ namespace TAG08.Configure
                 this.IsExecuteSucceed = false;
 
                 this.labState.Dispatcher.Invoke(
-                         (Action)(() =>
+                         () =>
                          {
                              this.labState.Content = "Write the command, please wait!";
-                         }));
+                         });
 
                 Command command = new Command();
                 command.CommandID = "DR";
@@ -2183,10 +2183,10 @@ namespace TAG08.Configure
                             MessageBox.Show("Write Failed! Please re-plug the USB cable, wait for the green light to be on, and then configure it!", "Message", MessageBoxButton.OK, MessageBoxImage.Exclamation, MessageBoxResult.No, MessageBoxOptions.DefaultDesktopOnly);
 
                             this.labState.Dispatcher.Invoke(
-                                     (Action)(() =>
+                                     () =>
                                      {
                                          this.labState.Content = "Ready";
-                                     }));
+                                     });
                         }
 
                         this.IsWritingCommand = false;
