@@ -181,8 +181,7 @@ namespace TAG08.Configure
                             {
                                 this.cbbType.IsEnabled = false;
                                 this.cbbCom.IsEnabled = false;
-                                var image = new BitmapImage(new Uri(@"/Resources/Images/Power_ShutDown.png", UriKind.Relative));
-                                this.imgPowerON.Source = image;
+                                this.imgPowerON.Source = new BitmapImage(new Uri(@"/Resources/Images/Power_ShutDown.png", UriKind.Relative));
                                 this.btnOpen.ToolTip = "Close";
                                 this.btnRead.IsEnabled = true;
                                 this.btnMulWrite.IsEnabled = true;
@@ -231,7 +230,7 @@ namespace TAG08.Configure
         /// Runs for each chunk of serial text. It echoes the chunk to the log window, appends it to
         /// Buffer for the D* buttons to search, and passes it to the protocol parser.
         /// </summary>
-        private void _SerialPort_OnRevData(string obj)
+        private void _SerialPort_OnRevData(string data)
         {
             try
             {
@@ -239,12 +238,12 @@ namespace TAG08.Configure
                 {
                     // Only the display text and Buffer are changed. The parser receives the same
                     // replaced string.
-                    obj = obj.Replace(@"TX??", @"TX：");
-                    this.Dispatcher.Invoke(new AppendTextDelegate(this.InputLog), obj);
+                    data = data.Replace(@"TX??", @"TX：");
+                    this.Dispatcher.Invoke(new AppendTextDelegate(this.InputLog), data);
                     // Buffer grows without limit until one of the D* handlers clears it.
-                    Buffer.Append(obj);
+                    Buffer.Append(data);
 
-                    this._Config.Analysis(obj);
+                    this._Config.Analysis(data);
                 }
             }
             catch (Exception ex)
@@ -258,14 +257,14 @@ namespace TAG08.Configure
         /// Stop does not dispose it a second time. A message is shown only when a reason text is
         /// supplied.
         /// </summary>
-        private void _SerialPort_OnClosed(string obj)
+        private void _SerialPort_OnClosed(string message)
         {
             this.IsRunning = false;
             this._SerialPort = null;
 
-            if (!string.IsNullOrEmpty(obj))
+            if (!string.IsNullOrEmpty(message))
             {
-                MessageBox.Show(obj, "Message", MessageBoxButton.OK, MessageBoxImage.Hand, MessageBoxResult.No, MessageBoxOptions.DefaultDesktopOnly);
+                MessageBox.Show(message, "Message", MessageBoxButton.OK, MessageBoxImage.Hand, MessageBoxResult.No, MessageBoxOptions.DefaultDesktopOnly);
             }
 
             this.Stop();
@@ -293,8 +292,7 @@ namespace TAG08.Configure
                        {
                            this.cbbType.IsEnabled = true;
                            this.cbbCom.IsEnabled = true;
-                           var image = new BitmapImage(new Uri(@"/Resources/Images/Power_ON.png", UriKind.Relative));
-                           this.imgPowerON.Source = image;
+                           this.imgPowerON.Source = new BitmapImage(new Uri(@"/Resources/Images/Power_ON.png", UriKind.Relative));
                            this.btnOpen.ToolTip = "Connect";
                            this.btnRead.IsEnabled = false;
                            this.btnMulWrite.IsEnabled = false;
@@ -565,28 +563,28 @@ namespace TAG08.Configure
                         // fields. For example, "*03,1,30,-10,0,0,5#" becomes "*03,1,30,-10,5#".
                         if (i == 3 && this.DeviceType == "TAG08")
                         {
-                            string commandContext = $"*03,{this.GetCommandContent("03", 0)},{this.GetCommandContent("03", 1)},{this.GetCommandContent("03", 2)},{this.GetCommandContent("03", 5)}#";
+                            string commandContent = $"*03,{this.GetCommandContent("03", 0)},{this.GetCommandContent("03", 1)},{this.GetCommandContent("03", 2)},{this.GetCommandContent("03", 5)}#";
 
                             // A temporary Command carries the shortened text. The status checked
                             // below still belongs to the list entry with the same ID, which
                             // OnWriteConfig updates.
-                            Command command2 = new Command();
-                            command2.CommandID = command.CommandID;
-                            command2.ModifyCommandContent(commandContext);
+                            Command tag08Command = new Command();
+                            tag08Command.CommandID = command.CommandID;
+                            tag08Command.ModifyCommandContent(commandContent);
 
-                            this._Config.WriteConfig(command2);
+                            this._Config.WriteConfig(tag08Command);
                         }
                         else if (i == 12 && this.DeviceType == "TAG08")
                         {
                             // For TAG08, 41 is sent with the temperature only, so "*41,25,60#"
                             // becomes "*41,25#".
-                            string commandContext = $"*41,{this.GetCommandContent("41", 0)}#";
+                            string commandContent = $"*41,{this.GetCommandContent("41", 0)}#";
 
-                            Command command2 = new Command();
-                            command2.CommandID = command.CommandID;
-                            command2.ModifyCommandContent(commandContext);
+                            Command tag08Command = new Command();
+                            tag08Command.CommandID = command.CommandID;
+                            tag08Command.ModifyCommandContent(commandContent);
 
-                            this._Config.WriteConfig(command2);
+                            this._Config.WriteConfig(tag08Command);
                         }
                         else
                         {
@@ -638,12 +636,12 @@ namespace TAG08.Configure
             
             try
             {
-                Command command2 = new Command();
-                command2.CommandID = "DS";
-                command2.ModifyCommandContent("#DS");
-                command2.IsResponse = false;
+                Command command = new Command();
+                command.CommandID = "DS";
+                command.ModifyCommandContent("#DS");
+                command.IsResponse = false;
 
-                this._Config.WriteConfig(command2);
+                this._Config.WriteConfig(command);
 
             }
             catch (Exception ex)
@@ -1392,23 +1390,23 @@ namespace TAG08.Configure
                 // MultipleWrite_Command.
                 if (cmd == "03" && this.DeviceType == "TAG08")
                 {
-                    string commandContext = $"*03,{this.GetCommandContent("03", 0)},{this.GetCommandContent("03", 1)},{this.GetCommandContent("03", 2)},{this.GetCommandContent("03", 5)}#";
+                    string commandContent = $"*03,{this.GetCommandContent("03", 0)},{this.GetCommandContent("03", 1)},{this.GetCommandContent("03", 2)},{this.GetCommandContent("03", 5)}#";
 
-                    Command command2 = new Command();
-                    command2.CommandID = item.CommandID;
-                    command2.ModifyCommandContent(commandContext);
+                    Command tag08Command = new Command();
+                    tag08Command.CommandID = item.CommandID;
+                    tag08Command.ModifyCommandContent(commandContent);
 
-                    this._Config.WriteConfig(command2);
+                    this._Config.WriteConfig(tag08Command);
                 }
                 else if (cmd == "41" && this.DeviceType == "TAG08")
                 {
-                    string commandContext = $"*41,{this.GetCommandContent("41", 0)}#";
+                    string commandContent = $"*41,{this.GetCommandContent("41", 0)}#";
 
-                    Command command2 = new Command();
-                    command2.CommandID = item.CommandID;
-                    command2.ModifyCommandContent(commandContext);
+                    Command tag08Command = new Command();
+                    tag08Command.CommandID = item.CommandID;
+                    tag08Command.ModifyCommandContent(commandContent);
 
-                    this._Config.WriteConfig(command2);
+                    this._Config.WriteConfig(tag08Command);
                 }
                 else
                 {
@@ -1756,9 +1754,9 @@ namespace TAG08.Configure
                             {
                                 string str = this.Buffer.ToString().Replace(" ", "").Replace("\r\n", "").Replace("\r", "");
 
-                                string td = StringUtil.Find(str, "Temp:", "C", false);
+                                string tempText = StringUtil.Find(str, "Temp:", "C", false);
 
-                                double temp = Convert.ToDouble(td);
+                                double temp = Convert.ToDouble(tempText);
 
                                 this.Dispatcher.Invoke(
                                             () =>
@@ -1832,7 +1830,7 @@ namespace TAG08.Configure
                 (
                     () =>
                     {
-                        bool pd = false;
+                        bool started = false;
 
                         int waitingTime = 5;
                         for (int i = 0; i < waitingTime; i++)
@@ -1841,12 +1839,12 @@ namespace TAG08.Configure
 
                             if (this.Buffer.ToString().Contains("Com Start Send Queue Data!!"))
                             {
-                                pd = true;
+                                started = true;
                                 break;
                             }
                         }
 
-                        if (pd)
+                        if (started)
                         {
                             waitingTime = 600;
                             for (int i = 0; i < waitingTime; i++)
@@ -1858,11 +1856,10 @@ namespace TAG08.Configure
 
                             try
                             {
-                                string tt = this.Buffer.ToString();
                                 // Only the text between the start and end markers is passed to
                                 // SaveData. SaveData is called even when the 600-second wait ran
                                 // out.
-                                string data = StringUtil.FindLog(tt, "Com Start Send Queue Data!!", "Send Queue Over!!");
+                                string data = StringUtil.FindLog(this.Buffer.ToString(), "Com Start Send Queue Data!!", "Send Queue Over!!");
 
                                 this.Dispatcher.Invoke(
                                             () =>
@@ -1931,7 +1928,7 @@ namespace TAG08.Configure
                 (
                     () =>
                     {
-                        bool pd = false;
+                        bool started = false;
 
                         int waitingTime = 5;
                         for (int i = 0; i < waitingTime; i++)
@@ -1942,12 +1939,12 @@ namespace TAG08.Configure
                             // "Delet Queue" from earlier output also matches.
                             if (this.Buffer.ToString().Contains("Delet Queue"))
                             {
-                                pd = true;
+                                started = true;
                                 break;
                             }
                         }
 
-                        if (pd)
+                        if (started)
                         {
                             waitingTime = 600;
                             for (int i = 0; i < waitingTime; i++)
@@ -2034,12 +2031,12 @@ namespace TAG08.Configure
                                 // example, "RTC:2000/01/02 03:04:05\r\n" gives that date and time.
                                 // If no CRLF follows, Substring throws and the button keeps its
                                 // old text.
-                                int r = str.IndexOf("RTC:") + "RTC:".Length;
-                                int n = str.IndexOf("\r\n", r);
+                                int start = str.IndexOf("RTC:") + "RTC:".Length;
+                                int end = str.IndexOf("\r\n", start);
 
-                                string td = str.Substring(r, n - r);
+                                string rtcText = str.Substring(start, end - start);
 
-                                DateTime dt = Convert.ToDateTime(td);
+                                DateTime dt = Convert.ToDateTime(rtcText);
                                 this.Dispatcher.Invoke(
                                             () =>
                                             {

@@ -22,7 +22,6 @@ namespace TAG08.Configure
 
         private void btnSave_Click(object sender, RoutedEventArgs e)
         {
-            string path;
             SaveFileDialog sfd = new SaveFileDialog();
             sfd.Title = "Save File";
             sfd.Filter = "File（.txt）|*.txt|All File|*.*";
@@ -30,9 +29,8 @@ namespace TAG08.Configure
             // ShowDialog returns a nullable bool, so cancel or close writes nothing.
             if (sfd.ShowDialog() == true)
             {
-                path = sfd.FileName;
                 // FileMode.Create overwrites any existing file at the chosen path.
-                FileStream fs = new FileStream(path, FileMode.Create);
+                FileStream fs = new FileStream(sfd.FileName, FileMode.Create);
                 StreamWriter sw = new StreamWriter(fs);
                 // Holds the window's lock while reading the log, excluding any code that locks the
                 // same window.
